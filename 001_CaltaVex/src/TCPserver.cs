@@ -206,7 +206,7 @@ namespace CaltaVex
         public void writeData(StateObject so, byte[] dtToSend)
         {
             so.workSocket.BeginSend(dtToSend, 0, dtToSend.Length, 0,
-                new AsyncCallback(dataWrittenCallback), so);
+                new AsyncCallback(dataWrittenCallback), so).AsyncWaitHandle.WaitOne();
         }
 
         internal string s(string t) => SecurityElement.Escape(t);

@@ -38,7 +38,7 @@ namespace FenneLia
                 var updFile = FenneLiaPath + @"\HKFmon.upd";
                 // The target is one folder up. For example, "C:\App\Upd" gives
                 // "C:\App\CaltaVex.exe".
-                var HKFmonExePath = FenneLiaPath.Substring(0, FenneLiaPath.LastIndexOf(@"\")) + @"\CaltaVex.exe";
+                var HKFmonExePath = FenneLiaPath.Substring(0, FenneLiaPath.LastIndexOf(Path.DirectorySeparatorChar)) + @"\CaltaVex.exe";
 
                 // Up to three copy attempts, with a 300 ms pause after each failure; a copy right
                 // after the kill can fail while the old executable is still locked.

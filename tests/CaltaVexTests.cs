@@ -71,14 +71,12 @@ namespace tests
             Assert.Equal(msgA, msgB);
 
             Program.fetch(confB, client, msgB);
-            Program.readList(client.getListSync("$message;0", "127.0.0.1"), msgB);
+            string fromA = client.getListSync("$message;0", "127.0.0.1");
+            Program.readList(fromA, msgB);
             Assert.Equal(msgA, msgB);
 
             var confC = freeConf();
             new TCPserver(confC, msgB);
-            confC.serverPort = confA.openPort;
-            string fromA = new TCPclient(confC).getListSync("$message;0", "127.0.0.1");
-            confC.serverPort = confC.openPort;
             Assert.Equal(fromA, new TCPclient(confC).getListSync("$message;0", "127.0.0.1"));
         }
 

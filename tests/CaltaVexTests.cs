@@ -47,6 +47,8 @@ namespace tests
             Assert.Equal(head + newer + "</LIST>", client.getListSync("$message;5", "127.0.0.1"));
             Assert.Equal("empty", client.getListSync("$message;7", "127.0.0.1"));
             Assert.Equal(head + older + newer + "</LIST>", client.getListSync("$message;", "127.0.0.1"));
+            // a request longer than one read of the server
+            Assert.Equal(head + newer + "</LIST>", client.getListSync("$message;" + new string(' ', 300000) + "5", "127.0.0.1"));
         }
 
         [Fact]

@@ -7,7 +7,8 @@ namespace tests
     public class FenneLiaTests
     {
         /// <summary>
-        /// Runs the built FenneLia.exe from App/Upd of a new folder whose App/CaltaVex.exe holds "old";
+        /// Runs the built FenneLia.exe from App/Upd of a new folder whose App/CaltaVex.exe holds "old",
+        /// beside HKFmon.upd made executable where upd is given;
         /// returns what App/CaltaVex.exe holds after, and what FenneLia wrote.
         /// </summary>
         static string[] update(string upd)
@@ -16,7 +17,11 @@ namespace tests
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(app, "CaltaVex.exe"), "old");
             File.Copy(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "FenneLia.exe"), Path.Combine(dir, "FenneLia.exe"));
-            if (upd != null) File.WriteAllText(Path.Combine(dir, "HKFmon.upd"), upd);
+            if (upd != null)
+            {
+                File.WriteAllText(Path.Combine(dir, "HKFmon.upd"), upd);
+                Process.Start("chmod", $"+x \"{Path.Combine(dir, "HKFmon.upd")}\"").WaitForExit();
+            }
 
             var psi = new ProcessStartInfo("mono", $"\"{Path.Combine(dir, "FenneLia.exe")}\"")
                       { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
@@ -30,10 +35,12 @@ namespace tests
         }
 
         [Fact]
-        public void copies_HKFmon_upd_over_CaltaVex_exe_and_leaves_it_without_one()
+        public void copies_HKFmon_upd_over_CaltaVex_exe_and_says_why_without_one()
         {
-            Assert.Equal(new[] { "new", "", "0" }, update("new"));
-            Assert.Equal(new[] { "old", "", "0" }, update(null));
+            Assert.Equal(new[] { "#!/bin/sh\n", "", "0" }, update("#!/bin/sh\n"));
+            var none = update(null);
+            Assert.Equal("old", none[0]);
+            Assert.Contains("HKFmon.upd", none[1]);
         }
     }
 }

@@ -27,11 +27,11 @@ namespace CaltaVex
         /// <returns>The response without its trailing ';', or null on failure.</returns>
         internal string getListSync(string command, string address)
         {
-
+            Socket sender = null;
             try
             {
                 // Create a TCP/IP socket.
-                Socket sender = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                sender = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
                 sender.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendTimeout, 5000);
                 sender.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, 5000);
@@ -47,6 +47,7 @@ namespace CaltaVex
                 // After five seconds without a completed connect, give up with null instead of
                 // blocking in Send.
                 if(!sender.Connected){
+                    sender.Close();
                     return null;
                 }
 
@@ -94,6 +95,7 @@ namespace CaltaVex
             }
             catch (Exception)
             {
+                sender?.Close();
                 return null;
             }
 

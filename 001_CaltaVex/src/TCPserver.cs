@@ -133,7 +133,7 @@ namespace CaltaVex
 
                 foreach (StateObject sol in sos)
                 {
-                    if (sol.workSocket != null && (sol.workSocket.Connected || so.isScanner))
+                    if (sol.workSocket != null && (sol.workSocket.Connected || sol.isScanner))
                     {
                         lSos.Add(sol);
                     }
@@ -161,14 +161,11 @@ namespace CaltaVex
                 int bytesRead = so.workSocket.EndReceive(ar);
 
                 if (bytesRead == 0)
-                {return;}
+                {so.workSocket.Close(); return;}
                 else 
                 {
                     string cont = Encoding.GetEncoding(1250)
                                 .GetString(so.buffer, 0, bytesRead).Replace("\r", "");
-
-                    so.workSocket.BeginReceive(so.buffer, 0, StateObject.BufferSize, 0,
-                        new AsyncCallback(dataRecdCallback), so);
 
                     so.sb.Append(cont);
                 }
@@ -178,7 +175,10 @@ namespace CaltaVex
                     dataRead(so);
 
                     if (!so.isScanner)
-                        so.workSocket.Disconnect(false);
+                        so.workSocket.Close();
+                    else
+                        so.workSocket.BeginReceive(so.buffer, 0, StateObject.BufferSize, 0,
+                            new AsyncCallback(dataRecdCallback), so);
                 }
                 else
                 {
@@ -186,14 +186,14 @@ namespace CaltaVex
                         new AsyncCallback(dataRecdCallback), so);
                 }
             }
-            catch (Exception) { tcl.BeginAcceptSocket(connCameCallback, tcl); }
+            catch (Exception) { }
         }
 
         private void OPENserver_dataWritten(IAsyncResult ar)
         {
             StateObject so = (StateObject)ar.AsyncState;
 
-                so.workSocket.EndSend(ar);
+                try { so.workSocket.EndSend(ar); } catch (Exception) { }
         }
 
         private void OPENserver_fileWritten(IAsyncResult ar)

@@ -19,8 +19,8 @@ namespace CaltaVex {
         /// </summary>
         public static string fastPHPpost(string URL, string postQ, string postD) {
 
+            var wc = new System.Net.WebClient();
             try {
-                var wc = new System.Net.WebClient();
                 var values = new NameValueCollection();
                 values[postQ] = postD;
 
@@ -29,6 +29,7 @@ namespace CaltaVex {
                 wc.Dispose();
                 return responseString;
             } catch (Exception) {
+                wc.Dispose();
                 // Callers of this overload see "empty" on failure, so it cannot be told apart from
                 // a reply of that text.
                 return "empty";
@@ -39,8 +40,8 @@ namespace CaltaVex {
         /// Same as above but sends the literal value "empty" and returns null on any failure.
         /// </summary>
         public static string fastPHPpost(string URL, string postQ) {
+            var wc = new System.Net.WebClient();
             try {
-                var wc = new System.Net.WebClient();
                 var values = new NameValueCollection();
                 values[postQ] = "empty";
 
@@ -49,6 +50,7 @@ namespace CaltaVex {
                 wc.Dispose();
                 return responseString;
             } catch (Exception) {
+                wc.Dispose();
                 return null;
             }
         }

@@ -48,19 +48,20 @@ namespace FenneLia
                     {
                         File.Copy(updFile, HKFmonExePath, true);
                         // Setting attempt to 3 ends the loop after this pass. If Process.Start
-                        // then throws, the catch only sleeps and the copy is not repeated.
+                        // then throws, the copy is not repeated and the error is shown.
                         attempt = 3;
                         Process.Start(HKFmonExePath);
                     }
                     catch (Exception)
                     {
+                        if (attempt >= 2) throw;
                         Thread.Sleep(300);
                     }
                 }
             }
-            catch
+            catch (Exception e)
             {
-
+                Console.WriteLine(e.Message);
             }
         }
     }

@@ -71,10 +71,10 @@ namespace CaltaVex
                 NetIP = conf.openIP;
                 NetPort = conf.openPort;
 
-                this.connCame += new AsyncCallback(this.OPENserver_connCame);
-                this.dataRecd += new AsyncCallback(this.OPENserver_dataRecd);
-                this.dataWritten += new AsyncCallback(this.OPENserver_dataWritten);
-                this.fileWritten += new AsyncCallback(this.OPENserver_fileWritten);
+                this.connCame += this.OPENserver_connCame;
+                this.dataRecd += this.OPENserver_dataRecd;
+                this.dataWritten += this.OPENserver_dataWritten;
+                this.fileWritten += this.OPENserver_fileWritten;
 
                 tcl = new TcpListener(NetIP == "*" ? IPAddress.Any : IPAddress.Parse(NetIP), NetPort);
                 tcl.ExclusiveAddressUse = false;
@@ -105,7 +105,7 @@ namespace CaltaVex
                     foreach (MessageStruct m in msg)
                     {
                         if (m.ID > conf.tryParseInt(content))
-                            oText += $"<ITEM ID=\"{m.ID}\" SUBNET=\"{s(m.subnet)}\" DATE=\"{m.datum}\" PARRENT=\"{s(m.parrent)}\" TEXT=\"{s(m.text)}\" />";
+                            oText += $"<ITEM ID=\"{m.ID}\" SUBNET=\"{xmlEscape(m.subnet)}\" DATE=\"{m.datum}\" PARRENT=\"{xmlEscape(m.parrent)}\" TEXT=\"{xmlEscape(m.text)}\" />";
                     }
 
                     string oData;
@@ -146,7 +146,7 @@ namespace CaltaVex
                 tcl.BeginAcceptSocket(connCameCallback, tcl);
 
                 so.workSocket.BeginReceive(so.buffer, 0, StateObject.BufferSize, 0,
-                                        new AsyncCallback(dataRecdCallback), so);
+                                        dataRecdCallback, so);
             }
             catch (Exception) { tcl.BeginAcceptSocket(connCameCallback, tcl); }
         }
@@ -178,12 +178,12 @@ namespace CaltaVex
                         so.workSocket.Close();
                     else
                         so.workSocket.BeginReceive(so.buffer, 0, StateObject.BufferSize, 0,
-                            new AsyncCallback(dataRecdCallback), so);
+                            dataRecdCallback, so);
                 }
                 else
                 {
                     so.workSocket.BeginReceive(so.buffer, 0, StateObject.BufferSize, 0,
-                        new AsyncCallback(dataRecdCallback), so);
+                        dataRecdCallback, so);
                 }
             }
             catch (Exception) { }
@@ -206,9 +206,9 @@ namespace CaltaVex
         public void writeData(StateObject so, byte[] dtToSend)
         {
             so.workSocket.BeginSend(dtToSend, 0, dtToSend.Length, 0,
-                new AsyncCallback(dataWrittenCallback), so).AsyncWaitHandle.WaitOne();
+                dataWrittenCallback, so).AsyncWaitHandle.WaitOne();
         }
 
-        internal string s(string t) => SecurityElement.Escape(t);
+        internal string xmlEscape(string t) => SecurityElement.Escape(t);
     }
 }

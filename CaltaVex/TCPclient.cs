@@ -41,8 +41,8 @@ namespace CaltaVex
 
                 IAsyncResult result = sender.BeginConnect(IPAddress.Parse(address), conf.serverPort, null, null);
 
-                // The wait result is not used; the Connected check below decides whether to go on.
-                bool success = result.AsyncWaitHandle.WaitOne(5000, true);
+                // The Connected check below, not the wait's result, decides whether to go on.
+                result.AsyncWaitHandle.WaitOne(5000, true);
 
                 // After five seconds without a completed connect, give up with null instead of
                 // blocking in Send.
@@ -55,10 +55,10 @@ namespace CaltaVex
                 byte[] msg = System.Text.Encoding.GetEncoding(1250).GetBytes(command);
 
                 // Send the data through the socket.
-                int bytesSent = sender.Send(msg);
+                sender.Send(msg);
                 
                 // Receive the response from the remote device.
-                byte[] bytes = new byte[262144];
+                byte[] bytes = new byte[TCPserver.StateObject.BufferSize];
 
                 // Blocks up to the five-second receive timeout; a timeout throws and ends in the
                 // null return.
@@ -80,17 +80,14 @@ namespace CaltaVex
 
                 sender.Close();
 
-                string query = response;
-
-                var s = query;
                 // A reply of exactly "-;-;" is collapsed to ";", which the next step turns into an
                 // empty string.
-                if (s == "-;-;") s = ";";
+                if (response == "-;-;") response = ";";
                 // Drops only one trailing separator, e.g. "a;b;" becomes "a;b".
-                if (s.EndsWith(";")) s = s.Substring(0, s.Length - 1);
+                if (response.EndsWith(";")) response = response.Substring(0, response.Length - 1);
 
 
-                return s;
+                return response;
 
             }
             catch (Exception)
